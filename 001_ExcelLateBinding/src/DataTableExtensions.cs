@@ -1,0 +1,82 @@
+namespace ExcelLateBinding
+{
+    using System.Data;
+
+    /// <summary>
+	/// Extension methods for DataTable.
+	/// Provides methods to convert an 2-dimensional array to a DataTable and a DataTable to an 2-dimensional array
+    /// </summary>
+    public static class DatatableExtensions
+    {
+        /// <summary>
+        /// Converts a DataTable to a 2-dimensional array
+        /// </summary>
+        /// <param name="table">The DataTable</param>
+        public static object[,] ToArray2D(this DataTable table)
+        {
+            // Row 0 holds the column names, so the array has one row more than the table; a 3-row,
+            // 2-column table gives a 4x2 array.
+            var result = new object[table.Rows.Count + 1, table.Columns.Count];
+            // The size is read from table before this check, so a null table has already thrown by
+            // now.
+            if (table != null)
+            {
+                for (int x = 0; x < table.Columns.Count; x++)
+                {
+                    result[0, x] = table.Columns[x].ColumnName;
+                }
+
+                for (int y = 0; y < table.Rows.Count; y++)
+                {
+                    for (int x = 0; x < table.Columns.Count; x++)
+                    {
+                        result[y + 1, x] = table.Rows[y][x];
+                    }
+                }
+            }
+            return result;
+        }
+
+        /// <summary>
+        /// Converts a 2-dimensional array to a DataTable
+        /// </summary>
+        /// <param name="array">The 2-dimensional array</param>
+        public static DataTable ToDataTable(this object[,] array)
+        {
+            var result = new DataTable();
+            if (array != null)
+            {
+                // Dimension 0 is rows and dimension 1 is columns; the names x and y are swapped
+                // against their use below.
+                var xLow = array.GetLowerBound(0);
+                var xHigh = array.GetUpperBound(0);
+                var yLow = array.GetLowerBound(1);
+                var yHigh = array.GetUpperBound(1);
+
+                var r = 0;
+
+                // The first array row supplies the column names; a null header cell throws here,
+                // and a repeated name makes Columns.Add throw.
+                for (int x = yLow; x <= yHigh; x++)
+                {
+                    result.Columns.Add(array[xLow, x].ToString(), typeof(object));
+                }
+
+                // Starts one past the header row, so an array with only a header row gives a table
+                // with columns and no rows.
+                for (int y = xLow + 1; y <= xHigh; y++)
+                {
+                    result.Rows.Add();
+                    for (int x = yLow; x <= yHigh; x++)
+                    {
+                        // Subtracting yLow maps arrays with any lower bound, such as 1-based
+                        // arrays from Excel, onto 0-based DataTable columns.
+                        result.Rows[r][x - yLow] = array[y, x];
+                    }
+                    r++;
+                }
+            }
+            return result;
+        }
+    }
+}
