@@ -148,7 +148,7 @@ namespace ExcelLateBinding
 
 			using (ExcelReader er = new ExcelReader(fn))
 			{
-				dt = er.RangeToDataTable(); // System.Data.DataTable
+				dt = er.RangeToDataTable(1, 1); // System.Data.DataTable
 			}
 
 			try
