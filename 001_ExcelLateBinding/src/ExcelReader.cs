@@ -392,7 +392,7 @@ namespace ExcelLateBinding
         {
             // Copy with a missing destination puts the range on the system clipboard, ready for
             // ExcelWriter.PasteFromClipboard.
-            Workbook.Get("UsedRange").Invoke("Copy", _mis);
+            Worksheet.Get("UsedRange").Invoke("Copy", _mis);
         }
 
         /// <summary>

@@ -63,7 +63,7 @@ namespace ExcelLateBinding
                 workbooks.Invoke("Open", filename);
 
             // Get worksheet
-            if (String.IsNullOrEmpty(worksheetName)) Worksheet = Workbook.Get("Activesheet");
+            if (String.IsNullOrEmpty(worksheetName)) Worksheet = Workbook.Get("ActiveSheet");
             else
             {
                 try

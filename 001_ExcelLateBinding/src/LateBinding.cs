@@ -26,9 +26,8 @@ namespace ExcelLateBinding
 		/// <param name="appName">The application name (so called programmatic identifier)</param>
         public static object CreateInstance(string appName)
         {
-            // Type.GetTypeFromProgID returns null for an unregistered ProgID, and Activator then
-            // throws ArgumentNullException.
-            return Activator.CreateInstance(Type.GetTypeFromProgID(appName));
+            // CreateObject throws for an unregistered ProgID.
+            return Microsoft.VisualBasic.Interaction.CreateObject(appName);
         }
 
         /// <summary>
@@ -50,7 +49,7 @@ namespace ExcelLateBinding
         {
             // This drops only this wrapper's reference; intermediate objects from Get chains keep
             // their own references until they are finalized.
-            Marshal.ReleaseComObject(obj);
+            if (Marshal.IsComObject(obj)) Marshal.ReleaseComObject(obj);
             // IMPORTANT: make sure all references to Excel ar set to null. Otherwise not all Excel instances are closed!
         }
 

@@ -34,8 +34,7 @@ namespace ExcelDynamic
             }
             catch
             {
-                Type excelObj = Type.GetTypeFromProgID("Excel.Application");
-                Application = Activator.CreateInstance(excelObj);
+                Application = Microsoft.VisualBasic.Interaction.CreateObject("Excel.Application");
             }
             dynamic app = Application;
             Workbook = app.Workbooks.Open(fileName);
@@ -374,7 +373,7 @@ namespace ExcelDynamic
                 }
                 // Releasing the reference lets the Excel process exit once it has quit. Setting
                 // Application to null makes a second Dispose call do nothing.
-                Marshal.ReleaseComObject(Application);
+                if (Marshal.IsComObject(Application)) Marshal.ReleaseComObject(Application);
                 Application = null;
             }
         }

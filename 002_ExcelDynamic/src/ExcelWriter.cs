@@ -54,7 +54,7 @@ namespace ExcelDynamic
 			{
 				// servers should have the permission 
 				// to create a com object for excel
-				Application = Activator.CreateInstance(Type.GetTypeFromProgID("Excel.Application"));
+				Application = Microsoft.VisualBasic.Interaction.CreateObject("Excel.Application");
 			}
 			if (!File.Exists(fileName))
 			{
@@ -496,7 +496,7 @@ namespace ExcelDynamic
 				Application.Quit();
 			}
 
-			Marshal.ReleaseComObject(Application);
+			if (Marshal.IsComObject(Application)) Marshal.ReleaseComObject(Application);
 			// Clearing Application makes later Dispose or Close calls return at the null check.
 			Application = null;
 		}

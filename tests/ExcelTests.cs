@@ -1,0 +1,113 @@
+using System;
+using System.Data;
+using System.IO;
+using Xunit;
+
+// Runs each job through both libraries: "LateBinding" (001) and "Dynamic" (002).
+public class ExcelTests : IDisposable
+{
+    private readonly string _folder = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+
+    public ExcelTests()
+    {
+        Directory.CreateDirectory(_folder);
+    }
+
+    public void Dispose()
+    {
+        Directory.Delete(_folder, true);
+    }
+
+    private static dynamic Writer(string library, string path, string sheet = null)
+    {
+        return library == "LateBinding" ? (dynamic)new ExcelLateBinding.ExcelWriter(path, sheet) : new ExcelDynamic.ExcelWriter(path, sheet);
+    }
+
+    private static dynamic Reader(string library, string path, string sheet = null)
+    {
+        return library == "LateBinding" ? (dynamic)new ExcelLateBinding.ExcelReader(path, sheet) : new ExcelDynamic.ExcelReader(path, sheet);
+    }
+
+    [Theory, InlineData("LateBinding"), InlineData("Dynamic")]
+    public void WrittenWorkbooksReadBack(string library)
+    {
+        var table = new DataTable();
+        table.Columns.Add("Name", typeof(string));
+        table.Columns.Add("Size", typeof(double));
+        table.Rows.Add("007", 1.5);
+        table.Rows.Add("b", 2);
+        foreach (var extension in new[] { ".xls", ".xlsx" })
+        {
+            var path = Path.Combine(_folder, "book" + extension);
+            using (var writer = Writer(library, path, "Data"))
+            {
+                writer.WriteLine(new object[] { "texte", 42, true });
+                writer.Write("007");
+                writer.Write(2.5);
+                writer.Write(false);
+                writer.NewLine();
+                writer.WriteRange(table);
+                writer.SetActiveSheet("Second");
+                writer.Write("B2 value", "B2");
+                writer.Save();
+            }
+
+            using (var reader = Reader(library, path, "Data"))
+            {
+                Assert.Equal(1, reader.Peek());
+                Assert.Equal(new object[] { "texte", 42.0, true, "007" }, new object[] { reader.Read(), reader.Read(), reader.Read(), reader.Read() });
+                Assert.Equal(5, reader.Peek());
+                Assert.Equal(2.5, reader.Read("B2"));
+                Assert.Equal(new object[] { "texte", 42.0, true }, reader.ReadLine(1, 1));
+                Assert.Equal(new object[] { "007", 2.5, false }, reader.ReadLine());
+                Assert.Equal(new object[,] { { "Name", "Size" }, { "007", 1.5 }, { "b", 2.0 } }, reader.ReadRange(3, 1, 5, 2));
+                DataTable read = reader.RangeToDataTable(3, 1, 5, 2);
+                Assert.Equal(new object[] { "b", 2.0 }, read.Rows[1].ItemArray);
+                reader.SetActiveSheet("Second");
+                Assert.Equal("B2 value", reader.Read("B2"));
+            }
+            using (var reader = Reader(library, path))
+            {
+                Assert.Equal("B2 value", reader.Read("B2"));
+            }
+        }
+    }
+
+    [Theory, InlineData("LateBinding"), InlineData("Dynamic")]
+    public void ClipboardCarriesTheUsedRange(string library)
+    {
+        var source = Path.Combine(_folder, "source.xlsx");
+        var copy = Path.Combine(_folder, "copy.xlsx");
+        using (var writer = Writer(library, source))
+        {
+            writer.WriteRange(new object[,] { { "a", 1 }, { "b", 2 } });
+            writer.Save();
+        }
+        using (var reader = Reader(library, source))
+        using (var writer = Writer(library, copy))
+        {
+            reader.CopyToClipBoard();
+            writer.PasteFromClipboard();
+            writer.Save();
+        }
+        using (var reader = Reader(library, copy))
+        {
+            Assert.Equal(new object[,] { { "a", 1.0 }, { "b", 2.0 } }, reader.ReadToEnd());
+        }
+    }
+
+    [Theory, InlineData("LateBinding"), InlineData("Dynamic")]
+    public void MissingFilesSheetsAndRoomAreReported(string library)
+    {
+        var path = Path.Combine(_folder, "book.xls");
+        Assert.Throws<FileNotFoundException>(() => Reader(library, path));
+        using (var writer = Writer(library, path))
+        {
+            writer.Write(1);
+            Assert.Throws<EndOfStreamException>((Action)(() => writer.WriteRange(new object[2, 1], 1048576, 1)));
+            writer.Save();
+        }
+        var error = Assert.Throws<FileNotFoundException>(() => Reader(library, path, "Absente"));
+        Assert.Equal("La feuille 'Absente' n'existe pas", error.Message);
+    }
+}
