@@ -35,4 +35,11 @@ public class DatatableExtensionsTests
             Assert.Equal(new object[] { "2F1", "PORTE" }, table.Rows[0].ItemArray);
         }
     }
+
+    [Fact]
+    public void ANullTableGivesAnEmptyArray()
+    {
+        Assert.Empty(ExcelLateBinding.DatatableExtensions.ToArray2D(null));
+        Assert.Empty(ExcelDynamic.DatatableExtensions.ToArray2D(null));
+    }
 }

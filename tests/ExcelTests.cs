@@ -74,6 +74,73 @@ public class ExcelTests : IDisposable
     }
 
     [Theory, InlineData("LateBinding"), InlineData("Dynamic")]
+    public void PeekLetsTheLastCellBeRead(string library)
+    {
+        var path = Path.Combine(_folder, "book.xlsx");
+        using (var writer = Writer(library, path))
+        {
+            writer.WriteRange(new object[,] { { 1, 2 }, { 3, 4 } });
+            writer.Save();
+        }
+        var cells = new System.Collections.Generic.List<object>();
+        using (var reader = Reader(library, path))
+        {
+            while (reader.Peek() != -1) cells.Add(reader.Read());
+        }
+        Assert.Equal(new object[] { 1.0, 2.0, 3.0, 4.0 }, cells);
+    }
+
+    [Theory, InlineData("LateBinding"), InlineData("Dynamic")]
+    public void SheetsStartingAtB3AreReadToTheirLastCell(string library)
+    {
+        var path = Path.Combine(_folder, "book.xls");
+        using (var writer = Writer(library, path))
+        {
+            writer.WriteRange(new object[,] { { "A", "B" }, { 1, 2 } }, 3, 2);
+            writer.Save();
+        }
+        using (var reader = Reader(library, path))
+        {
+            Assert.Equal(new object[,] { { "A", "B" }, { 1.0, 2.0 } }, reader.ReadRange(3, 2));
+            DataTable table = reader.RangeToDataTable(3, 2);
+            Assert.Equal(new object[] { 1.0, 2.0 }, table.Rows[0].ItemArray);
+            Assert.Equal(new object[] { null, 1.0, 2.0 }, reader.ReadLine(4, 1));
+        }
+    }
+
+    [Fact]
+    public void LateBindingReaderOpensASheetWhoseOnlyCellIsANumber()
+    {
+        var path = Path.Combine(_folder, "book.xlsx");
+        using (var writer = Writer("LateBinding", path, "Nombre"))
+        {
+            writer.Write(42);
+            writer.Save();
+        }
+        using (var reader = Reader("LateBinding", path, "Nombre"))
+        {
+            Assert.Equal(42.0, reader.Read());
+            reader.SetActiveSheet("Nombre");
+            Assert.False(reader.StreamEnded);
+        }
+    }
+
+    [Fact]
+    public void LateBindingReaderLeavesAUserControlledExcelOpen()
+    {
+        var path = Path.Combine(_folder, "book.xlsx");
+        using (var writer = Writer("LateBinding", path))
+        {
+            writer.Write(1);
+            writer.Save();
+        }
+        var reader = new ExcelLateBinding.ExcelReader(path);
+        ExcelLateBinding.LateBinding.Set(reader.Application, "UserControl", true);
+        reader.Dispose();
+        Assert.NotNull(reader.Workbook);
+    }
+
+    [Theory, InlineData("LateBinding"), InlineData("Dynamic")]
     public void ClipboardCarriesTheUsedRange(string library)
     {
         var source = Path.Combine(_folder, "source.xlsx");

@@ -15,10 +15,8 @@ namespace ExcelLateBinding
         public static object[,] ToArray2D(this DataTable table)
         {
             // Row 0 holds the column names, so the array has one row more than the table; a 3-row,
-            // 2-column table gives a 4x2 array.
-            var result = new object[table.Rows.Count + 1, table.Columns.Count];
-            // The size is read from table before this check, so a null table has already thrown by
-            // now.
+            // 2-column table gives a 4x2 array; a null table gives an empty one.
+            var result = table != null ? new object[table.Rows.Count + 1, table.Columns.Count] : new object[0, 0];
             if (table != null)
             {
                 for (int x = 0; x < table.Columns.Count; x++)

@@ -79,20 +79,16 @@ namespace ExcelLateBinding
 
             // Get (max) rows and columns
             var usedRange = Worksheet.Get("UsedRange");
-            // UsedRange counts cells from its own top-left corner, while reads index from A1; if
-            // the used range starts lower or further right, cells past these counts are never
-            // reached.
-            _numRows = (int)usedRange.Get("Rows").Get("Count");
-            _numColumns = (int)usedRange.Get("Columns").Get("Count");
+            // Reads index from A1, so the bounds are the used range's last row and column.
+            _numRows = (int)usedRange.Get("Row") + (int)usedRange.Get("Rows").Get("Count") - 1;
+            _numColumns = (int)usedRange.Get("Column") + (int)usedRange.Get("Columns").Get("Count") - 1;
 
             // A used range of a single cell may still be empty
             if (_numRows == 1 && _numColumns == 1)
             {
                 // check for empty cell
                 var cell = Worksheet.Get("Cells").Get("Item", 1, 1).Get("Value2");
-                // The cast throws InvalidCastException when the single cell holds a number or a
-                // bool, so only null or text values get through this check.
-                if (cell == null || (string)cell == string.Empty)
+                if (cell == null || (cell as string) == string.Empty)
                 {
                     // empty
                     this.StreamEnded = true;
@@ -129,17 +125,15 @@ namespace ExcelLateBinding
 
                 // Get (max) rows and columns
                 var usedRange = Worksheet.Get("UsedRange");
-                _numRows = (int)usedRange.Get("Rows").Get("Count");
-                _numColumns = (int)usedRange.Get("Columns").Get("Count");
+                _numRows = (int)usedRange.Get("Row") + (int)usedRange.Get("Rows").Get("Count") - 1;
+                _numColumns = (int)usedRange.Get("Column") + (int)usedRange.Get("Columns").Get("Count") - 1;
 
                 // A used range of a single cell may still be empty
                 if (_numRows == 1 && _numColumns == 1)
                 {
                     // check for empty cell
                     var cell = Worksheet.Get("Cells").Get("Item", 1, 1).Get("Value2");
-                    // Same cast rule as in the constructor: a non-text value in the single cell
-                    // throws, and the catch below reports it as a missing sheet.
-                    if (cell == null || (string)cell == string.Empty)
+                    if (cell == null || (cell as string) == string.Empty)
                     {
                         // empty
                         this.StreamEnded = true;
@@ -163,16 +157,7 @@ namespace ExcelLateBinding
             // column 3 gives 5*1+3 = 8.
             if (this.StreamEnded) return -1;
 
-            // Once the cursor is on the last cell this sets StreamEnded and returns -1 even though
-            // that cell has not been read yet.
-            if (_columnIndex < _numColumns || _rowIndex < _numRows)
-            {
-                return _numColumns * (_rowIndex - 1) + _columnIndex;
-            }
-
-            // Last Cell
-            this.StreamEnded = true;
-            return -1;
+            return _numColumns * (_rowIndex - 1) + _columnIndex;
         }
 
         /// <summary>
@@ -331,8 +316,7 @@ namespace ExcelLateBinding
         /// <returns>Returns null if no content or specified cell out of bounds</returns>
         public object[,] ReadRange(int startRow, int startCol)
         {
-            // Uses the used-range counts as end indexes, which only match the used range when it
-            // starts at A1.
+            // Reads to the used range's last row and column.
             return ReadRange(startRow, startCol, _numRows, _numColumns);
         }
 
@@ -400,27 +384,29 @@ namespace ExcelLateBinding
         /// </summary>
         public void Dispose()
 		{
-            // Close Workbook and release reference
-            if (Workbook != null)
-            {
-                // Closes without saving, and the false argument suppresses the save prompt.
-                Workbook.Invoke("Close", false, _mis, _mis);
-                Workbook = null;
-            }
-
             // Close Excel application
             if (Application != null)
             {
-                // Enable alerts
-                Application.Set("DisplayAlerts", true);
+                // It is not interactively used
+                if (!Convert.ToBoolean(Application.Get("UserControl")))
+                {
+                    // Close Workbook and release reference
+                    if (Workbook != null)
+                    {
+                        // Closes without saving, and the false argument suppresses the save prompt.
+                        Workbook.Invoke("Close", false, _mis, _mis);
+                        Workbook = null;
+                    }
 
-                // Quit Excel
-                Application.Invoke("Quit");
+                    // Enable alerts
+                    Application.Set("DisplayAlerts", true);
+
+                    // Quit Excel
+                    Application.Invoke("Quit");
+                }
 
                 // Release
                 Application.ReleaseInstance();
-                // Quits Excel even if this reader attached to an instance that was already
-                // running; ExcelWriter checks UserControl first.
                 Application = null;
             }
 		}

@@ -60,8 +60,8 @@ namespace ExcelDynamic
             //Récupération des paramètres
             dynamic excelSheet = Worksheet;
             dynamic excelRange = excelSheet.UsedRange;
-            _numColumns = excelRange.Columns.Count;
-            _numRows = excelRange.Rows.Count;
+            _numColumns = excelRange.Column + excelRange.Columns.Count - 1;
+            _numRows = excelRange.Row + excelRange.Rows.Count - 1;
             _columnIndex = 1;
             _rowIndex = 1;
             //Indique si la lecture est finie (c'est à dire si la cellule suivante n'est pas remplie)
@@ -96,8 +96,8 @@ namespace ExcelDynamic
                 //Récupération des paramètres
                 dynamic excelSheet = Worksheet;
                 dynamic excelRange = excelSheet.UsedRange;
-                _numColumns = excelRange.Columns.Count;
-                _numRows = excelRange.Rows.Count;
+                _numColumns = excelRange.Column + excelRange.Columns.Count - 1;
+                _numRows = excelRange.Row + excelRange.Rows.Count - 1;
                 _columnIndex = 1;
                 _rowIndex = 1;
                 //Indique si la lecture est finie (c'est à dire si la cellule suivante n'est pas remplie)
@@ -129,16 +129,9 @@ namespace ExcelDynamic
             if (StreamEnded)
                 return -1;
 
-            // A next cell exists unless the cursor is on the last column of the last row. The
-            // returned number counts cells row by row from 1. For example, with 4 columns, row 2
+            // The returned number counts cells row by row from 1. For example, with 4 columns, row 2
             // column 3 gives 4*1+3 = 7.
-            if ((_columnIndex < _numColumns) || (_rowIndex < _numRows))
-            {
-                return _numColumns * (_rowIndex - 1) + _columnIndex;
-            }
-            
-            StreamEnded = true;
-            return -1;
+            return _numColumns * (_rowIndex - 1) + _columnIndex;
         }
 
         /// <summary>
@@ -295,8 +288,7 @@ namespace ExcelDynamic
 
         public Object[,] ReadRange(int startRow, int startCol)
         {
-            // The end defaults to the used-range size counted from A1, not from the start of the
-            // used range.
+            // The end defaults to the used range's last row and column.
             return ReadRange(startRow, startCol, _numRows, _numColumns);
         }
 
