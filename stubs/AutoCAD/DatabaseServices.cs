@@ -55,8 +55,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal DBObject Target { get; }
-
-        public Handle Handle => Target.Handle;
     }
 
     public static class HostApplicationServices

@@ -19,10 +19,8 @@ namespace Autodesk.AutoCAD.Runtime
         public CommandMethodAttribute(string globalName, CommandFlags flags)
         {
             GlobalName = globalName;
-            Flags = flags;
         }
 
         public string GlobalName { get; }
-        public CommandFlags Flags { get; }
     }
 }

@@ -61,8 +61,6 @@ namespace Excel
             _workbook = workbook;
         }
 
-        public int Count => Items.Count;
-
         public Worksheet this[string name]
         {
             get

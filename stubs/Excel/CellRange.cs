@@ -31,7 +31,7 @@ namespace Excel
 
     public class CellRange : RangeIndexer
     {
-        public enum Counting { Cells, Rows, Columns }
+        internal enum Counting { Cells, Rows, Columns }
 
         // Shared by every Application of the process, as the system clipboard is.
         internal static Snapshot Clipboard;
@@ -50,7 +50,7 @@ namespace Excel
             _counting = counting;
         }
 
-        public Worksheet Worksheet { get; }
+        internal Worksheet Worksheet { get; }
         public int Row { get; }
         public int Column { get; }
         internal int LastRow { get; }

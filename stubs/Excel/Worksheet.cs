@@ -4,7 +4,7 @@
 // class: SheetCells names its indexer "Cells", SheetRanges over it "Range". Worksheet adds the
 // properties without arguments. Reflection (ExcelLateBinding: Get("Cells", r, c), Get("Range", a, b))
 // finds the indexers by name; `dynamic` (ExcelDynamic: ws.Cells[r, c], ws.Range[a, b]) reads the
-// property and indexes what it returns.
+// property and indexes what it returns. This shape answers both callers under Mono.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -14,7 +14,7 @@ namespace Excel
 {
     public abstract class SheetCells
     {
-        public const int MaxRows = 1048576, MaxColumns = 16384;
+        internal const int MaxRows = 1048576, MaxColumns = 16384;
 
         [IndexerName("Cells")]
         public CellRange this[int row, int column] => new CellRange((Worksheet)this, row, column, row, column);
@@ -51,7 +51,7 @@ namespace Excel
             _name = name;
         }
 
-        public Workbook Parent { get; }
+        internal Workbook Parent { get; }
 
         public string Name
         {
