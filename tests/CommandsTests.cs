@@ -59,8 +59,8 @@ public class CommandsTests : IDisposable
         return reference.AttributeCollection.Select(id => (AttributeReference)transaction.GetObject(id, OpenMode.ForRead)).Single(a => a.Tag == tag).TextString;
     }
 
-    // Runs a command with this console input, answering its message box; gives what it wrote.
-    private string Run(Action command, string input, DialogResult answer = DialogResult.No)
+    // Runs a command with this console input, answering No to its message box; gives what it wrote.
+    private string Run(Action command, string input)
     {
         var output = new StringWriter();
         var console = Console.Out;
@@ -75,7 +75,7 @@ public class CommandsTests : IDisposable
                 if (box != null && box.IsHandleCreated)
                 {
                     _asked = box.Text;
-                    box.BeginInvoke((Action)(() => box.DialogResult = answer));
+                    box.BeginInvoke((Action)(() => box.DialogResult = DialogResult.No));
                 }
                 Thread.Sleep(50);
             }
