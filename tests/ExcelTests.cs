@@ -3,6 +3,10 @@ using System.Data;
 using System.IO;
 using Xunit;
 
+// Mono's CreateObject, which makes each Excel stand-in, fails now and then when called from two
+// threads at once, so the test classes run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 // Runs each job through both libraries: "LateBinding" (001) and "Dynamic" (002).
 public class ExcelTests : IDisposable
 {
