@@ -24,15 +24,15 @@ public class DatatableExtensionsTests
     }
 
     [Fact]
-    public void ToDataTableTakesArraysWithLowerBoundsOfOne()
+    public void ToDataTableTakesArraysWithLowerBoundsOfOneAndEmptyHeaders()
     {
-        var array = (object[,])Array.CreateInstance(typeof(object), new[] { 2, 2 }, new[] { 1, 1 });
-        array[1, 1] = "HANDLE"; array[1, 2] = "NOM"; array[2, 1] = "2F1"; array[2, 2] = "PORTE";
+        var array = (object[,])Array.CreateInstance(typeof(object), new[] { 2, 3 }, new[] { 1, 1 });
+        array[1, 1] = "HANDLE"; array[1, 2] = "NOM"; array[2, 1] = "2F1"; array[2, 2] = "PORTE"; array[2, 3] = "80";
         foreach (var table in new[] { ExcelLateBinding.DatatableExtensions.ToDataTable(array), ExcelDynamic.DatatableExtensions.ToDataTable(array) })
         {
             Assert.Equal("NOM", table.Columns[1].ColumnName);
             Assert.Single(table.Rows);
-            Assert.Equal(new object[] { "2F1", "PORTE" }, table.Rows[0].ItemArray);
+            Assert.Equal(new object[] { "2F1", "PORTE", "80" }, table.Rows[0].ItemArray);
         }
     }
 

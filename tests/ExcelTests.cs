@@ -65,6 +65,7 @@ public class ExcelTests : IDisposable
                 Assert.Equal(new object[] { "texte", 42.0, true }, reader.ReadLine(1, 1));
                 Assert.Equal(new object[] { "007", 2.5, false }, reader.ReadLine());
                 Assert.Equal(new object[,] { { "Name", "Size" }, { "007", 1.5 }, { "b", 2.0 } }, reader.ReadRange(3, 1, 5, 2));
+                Assert.Equal("General", ((dynamic)reader.Worksheet).Cells[4, 2].NumberFormat);
                 DataTable read = reader.RangeToDataTable(3, 1, 5, 2);
                 Assert.Equal(new object[] { "b", 2.0 }, read.Rows[1].ItemArray);
                 reader.SetActiveSheet("Second");
@@ -112,36 +113,41 @@ public class ExcelTests : IDisposable
         }
     }
 
-    [Fact]
-    public void LateBindingReaderOpensASheetWhoseOnlyCellIsANumber()
+    [Theory, InlineData("LateBinding"), InlineData("Dynamic")]
+    public void ASheetWhoseOnlyCellIsANumberIsRead(string library)
     {
         var path = Path.Combine(_folder, "book.xlsx");
-        using (var writer = Writer("LateBinding", path, "Nombre"))
+        using (var writer = Writer(library, path, "Nombre"))
         {
             writer.Write(42);
             writer.Save();
         }
-        using (var reader = Reader("LateBinding", path, "Nombre"))
+        using (var reader = Reader(library, path, "Nombre"))
         {
             Assert.Equal(42.0, reader.Read());
+            Assert.Equal(new object[,] { { 42.0 } }, reader.ReadToEnd());
+            Assert.Equal(new object[,] { { 42.0 } }, reader.ReadRange(1, 1, 1, 1));
+            Assert.Equal("42", ((DataTable)reader.RangeToDataTable(1, 1)).Columns[0].ColumnName);
             reader.SetActiveSheet("Nombre");
             Assert.False(reader.StreamEnded);
         }
     }
 
-    [Fact]
-    public void LateBindingReaderLeavesAUserControlledExcelOpen()
+    [Theory, InlineData("LateBinding"), InlineData("Dynamic")]
+    public void AUserControlledExcelIsLeftOpenWithItsAlerts(string library)
     {
         var path = Path.Combine(_folder, "book.xlsx");
-        using (var writer = Writer("LateBinding", path))
+        var writer = Writer(library, path);
+        writer.Write(1);
+        writer.Save();
+        foreach (var excel in new[] { writer, Reader(library, path) })
         {
-            writer.Write(1);
-            writer.Save();
+            dynamic application = excel.Application;
+            application.UserControl = true;
+            excel.Dispose();
+            Assert.NotNull(excel.Workbook);
+            Assert.True(application.DisplayAlerts);
         }
-        var reader = new ExcelLateBinding.ExcelReader(path);
-        ExcelLateBinding.LateBinding.Set(reader.Application, "UserControl", true);
-        reader.Dispose();
-        Assert.NotNull(reader.Workbook);
     }
 
     [Theory, InlineData("LateBinding"), InlineData("Dynamic")]

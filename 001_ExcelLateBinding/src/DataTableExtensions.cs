@@ -53,11 +53,11 @@ namespace ExcelLateBinding
 
                 var r = 0;
 
-                // The first array row supplies the column names; a null header cell throws here,
-                // and a repeated name makes Columns.Add throw.
+                // The first array row supplies the column names; an empty header cell gets a default
+                // name, and a repeated name makes Columns.Add throw.
                 for (int x = yLow; x <= yHigh; x++)
                 {
-                    result.Columns.Add(array[xLow, x].ToString(), typeof(object));
+                    result.Columns.Add(array[xLow, x]?.ToString(), typeof(object));
                 }
 
                 // Starts one past the header row, so an array with only a header row gives a table

@@ -50,8 +50,9 @@ namespace ExcelLateBinding
             // Disable alerts
             Application.Set("DisplayAlerts", false);
 
-            // Open Workbook
-            Workbook = Application.Get("Workbooks").Invoke("Open", filename);
+            // Open Workbook; a file that cannot be opened quits the instance first
+            try { Workbook = Application.Get("Workbooks").Invoke("Open", filename); }
+            catch { Close(); throw; }
 
             // Get worksheet
             if (String.IsNullOrEmpty(worksheetName)) Worksheet = Workbook.Get("ActiveSheet");
@@ -302,9 +303,7 @@ namespace ExcelLateBinding
         /// <returns>Returns null if no content</returns>
         public object[,] ReadToEnd()
         {
-            // For a one-cell used range Value2 is a scalar rather than an array, so this cast
-            // throws.
-            return Base0((object[,])Worksheet.Get("UsedRange").Get("Value2"));
+            return Base0(Worksheet.Get("UsedRange").Get("Value2"));
         }
 
         /// <summary>
@@ -337,9 +336,7 @@ namespace ExcelLateBinding
             // Range(Cells(a,b), Cells(c,d)) gives the rectangle between the two corner cells,
             // inclusive.
             var rng = Worksheet.Get("Range", Worksheet.Get("Cells", startRow, startCol), Worksheet.Get("Cells", endRow, endCol));
-            // A one-cell range makes Value2 a scalar, so this cast throws for startRow == endRow
-            // and startCol == endCol.
-            return Base0((object[,])rng.Get("Value2"));
+            return Base0(rng.Get("Value2"));
         }
 
         /// <summary>
@@ -365,8 +362,8 @@ namespace ExcelLateBinding
 			if (endRow < startRow || endCol < startCol) throw new IndexOutOfRangeException();
 			if (_numRows < startRow || _numColumns < startCol) return null;
 			var rng = Worksheet.Get("Range", Worksheet.Get("Cells", startRow, startCol), Worksheet.Get("Cells", endRow, endCol));
-            // ToDataTable copes with the 1-based array Excel returns, so Base0 is not needed here.
-            return ((object[,])rng.Get("Value2")).ToDataTable();
+            // Base0 also turns the value of a one-cell range into an array.
+            return Base0(rng.Get("Value2")).ToDataTable();
 		}
 
         /// <summary>
@@ -387,6 +384,9 @@ namespace ExcelLateBinding
             // Close Excel application
             if (Application != null)
             {
+                // Enable alerts, also in an Excel that the user keeps
+                Application.Set("DisplayAlerts", true);
+
                 // It is not interactively used
                 if (!Convert.ToBoolean(Application.Get("UserControl")))
                 {
@@ -398,9 +398,6 @@ namespace ExcelLateBinding
                         Workbook = null;
                     }
 
-                    // Enable alerts
-                    Application.Set("DisplayAlerts", true);
-
                     // Quit Excel
                     Application.Invoke("Quit");
                 }
@@ -411,9 +408,11 @@ namespace ExcelLateBinding
             }
 		}
 
-		// Convert 1-based to 0-based array
-		private object[,] Base0(object[,] source)
+		// Convert 1-based to 0-based array; a one-cell range gives its value alone
+		private object[,] Base0(object value)
 		{
+			var source = value as object[,];
+			if (source == null) return new object[,] { { value } };
 			object[,] destination;
 			// Excel returns arrays with lower bounds of 1 in both dimensions, and this copy
 			// assumes exactly that.

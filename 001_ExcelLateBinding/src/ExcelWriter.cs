@@ -55,12 +55,16 @@ namespace ExcelLateBinding
             // Retrieve Instance.Workbooks
             var workbooks = Application.Get("Workbooks");
 
-            // Open or create workbook
-            Workbook = !File.Exists(filename) ?
-                // Add a new workbook
-                workbooks.Invoke("Add", _mis) :
-                // Open existing workbook
-                workbooks.Invoke("Open", filename);
+            // Open or create workbook; a file that cannot be opened quits the instance first
+            try
+            {
+                Workbook = !File.Exists(filename) ?
+                    // Add a new workbook
+                    workbooks.Invoke("Add", _mis) :
+                    // Open existing workbook
+                    workbooks.Invoke("Open", filename);
+            }
+            catch { Close(); throw; }
 
             // Get worksheet
             if (String.IsNullOrEmpty(worksheetName)) Worksheet = Workbook.Get("ActiveSheet");
@@ -76,8 +80,9 @@ namespace ExcelLateBinding
                     // If it does not exist, create a new one
                     var newSheet = Workbook.Get("Worksheets").Invoke("Add", _mis);
                     // Setting Name throws if another sheet already uses it or the name is invalid,
-                    // and that exception leaves the constructor with Excel still running.
-                    newSheet.Set("Name", worksheetName);
+                    // and that exception quits the instance first.
+                    try { newSheet.Set("Name", worksheetName); }
+                    catch { Close(); throw; }
                     Worksheet = newSheet;
                 }
             }
@@ -267,8 +272,7 @@ namespace ExcelLateBinding
         {
             if (this.StreamEnded) throw new EndOfStreamException();
 
-            // Once the cursor reaches the last sheet column it stays there, so every extra value
-            // overwrites that same cell.
+            // Values past the last sheet column are ignored.
             for (int i = 0; i < values.Length; i++)
             {
                 var value = values[i];
@@ -283,12 +287,10 @@ namespace ExcelLateBinding
                 // Write value
                 cell.Set("Value2", value);
 
-                // Silent ignore;
-                if (_columnIndex < _columnCount) _columnIndex++;
+                _columnIndex++;
             }
 
-            // On the last row the cursor stays put and StreamEnded stays false, so the next
-            // WriteLine writes over the same row.
+            // On the last row the stream ends, as NewLine does.
             if (_rowIndex < _rowCount)
             {
                 // New line
@@ -296,6 +298,7 @@ namespace ExcelLateBinding
                 _columnIndex = 1;
                 return;
             }
+            this.StreamEnded = true;
         }
 
         /// <summary>
@@ -384,12 +387,13 @@ namespace ExcelLateBinding
                 if (type == typeof(string)) fmt = "@";
 
                 // Optimize options
-                else if (type == typeof(Int32) || type == typeof(Double)) fmt = "0";
+                else if (type == typeof(Int32)) fmt = "0";
+                // General keeps the decimals that "0" would hide
+                else if (type == typeof(Double)) fmt = "General";
                 // Columns of any other type keep whatever number format the cells already have.
-                if (fmt != null)
+                // An empty table has no data cells, and the range would fall back on the header.
+                if (fmt != null && maxRows > 0)
                 {
-                    // With an empty table this range runs from the row below the header back up to
-                    // the header row, and formats the header cell of the column.
                     rng = Worksheet.Get("Range", Worksheet.Get("Cells", startRow + 1, startCol + col), Worksheet.Get("Cells", startRow + maxRows, startCol + col));
                     rng.Set("NumberFormat", fmt);
                 }
@@ -421,6 +425,9 @@ namespace ExcelLateBinding
             // Close Excel application only when opened
             if (Application != null)
             {
+                // Enable alerts, also in an Excel that the user keeps
+                Application.Set("DisplayAlerts", true);
+
                 // It is not interactively used
                 if (!Convert.ToBoolean(Application.Get("UserControl")))
                 {
@@ -433,8 +440,6 @@ namespace ExcelLateBinding
                         Workbook.Invoke("Close", false, _mis, _mis);
                         Workbook = null;
                     }
-                    // Enable alerts
-                    Application.Set("DisplayAlerts", true);
 
                     // Quit Excel
                     Application.Invoke("Quit");

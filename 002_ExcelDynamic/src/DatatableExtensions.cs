@@ -46,8 +46,9 @@ namespace ExcelDynamic
                 int dtRow = 0;
                 for (int i = lowerSecond; i <= upperSecond; i++)
                 {
-                    // Every column is typed object, so cell values keep their own types.
-                    table.Columns.Add(array[lowerFirst, i].ToString(), typeof(object));
+                    // Every column is typed object, so cell values keep their own types; an empty
+                    // header cell gets a default name.
+                    table.Columns.Add(array[lowerFirst, i]?.ToString(), typeof(object));
                 }
 
 

@@ -37,7 +37,16 @@ namespace ExcelDynamic
                 Application = Microsoft.VisualBasic.Interaction.CreateObject("Excel.Application");
             }
             dynamic app = Application;
-            Workbook = app.Workbooks.Open(fileName);
+            try
+            {
+                Workbook = app.Workbooks.Open(fileName);
+            }
+            catch
+            {
+                // A file that cannot be opened does not leave the instance running.
+                Dispose();
+                throw;
+            }
             if (string.IsNullOrEmpty(sheetName))
             {
                 Worksheet = ((dynamic)Workbook).ActiveSheet;
@@ -283,7 +292,7 @@ namespace ExcelDynamic
             dynamic excelRange = excelSheet.UsedRange;
             // This reads the whole used range in one COM call. The first used cell may not be A1.
             dynamic cells = excelRange.Value2;
-            return Base0((Object[,])cells);
+            return Base0((Object)cells);
         }
 
         public Object[,] ReadRange(int startRow, int startCol)
@@ -308,7 +317,7 @@ namespace ExcelDynamic
             dynamic excelRange = excelSheet.Range[excelSheet.Cells[startRow, startCol], excelSheet.Cells[endRow, endCol]];
             dynamic cells = excelRange.Value2;
 
-            return Base0((Object[,])cells);
+            return Base0((Object)cells);
         }
 
         public DataTable RangeToDataTable(int startRow, int startCol)
@@ -328,8 +337,8 @@ namespace ExcelDynamic
             dynamic excelRange = excelSheet.Range[excelSheet.Cells[startRow, startCol], excelSheet.Cells[endRow, endCol]];
             dynamic cells = excelRange.Value2;
 
-            // The raw 1-based array is passed on directly, with no Base0 shift.
-            return DatatableExtensions.ToDataTable((Object[,])cells);
+            // Base0 also turns the value of a one-cell range into an array.
+            return DatatableExtensions.ToDataTable(Base0((Object)cells));
         }
 
         /// <summary>
@@ -348,6 +357,8 @@ namespace ExcelDynamic
         {
             if (Application != null)
             {
+                // Alerts come back, also in an Excel that the user keeps.
+                ((dynamic)Application).DisplayAlerts = true;
                 // UserControl is true when the user started or took over this Excel instance, for
                 // example one found by GetActiveObject. In that case the workbook is left open and
                 // Excel keeps running, and only the COM reference is released.
@@ -360,7 +371,6 @@ namespace ExcelDynamic
                         excelWorkbook.Close(false);
                         Workbook = null;
                     }
-                    ((dynamic)Application).DisplayAlerts = true;
                     ((dynamic)Application).Quit();
                 }
                 // Releasing the reference lets the Excel process exit once it has quit. Setting
@@ -370,8 +380,13 @@ namespace ExcelDynamic
             }
         }
 
-        private Object[,] Base0(Object[,] source)
+        private Object[,] Base0(Object value)
         {
+            // A one-cell range gives its value alone, not an array.
+            Object[,] source = value as Object[,];
+            if (source == null)
+                return new Object[,] { { value } };
+
             int rows = source.GetLength(0);
             int columns = source.GetLength(1);
             Object[,] results = new Object[rows, columns];

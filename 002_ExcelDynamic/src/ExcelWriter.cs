@@ -62,7 +62,16 @@ namespace ExcelDynamic
 			}
 			else
 			{
-				Workbook = Application.Workbooks.Open(fileName);
+				// A file that cannot be opened does not leave the instance running.
+				try
+				{
+					Workbook = Application.Workbooks.Open(fileName);
+				}
+				catch
+				{
+					Dispose();
+					throw;
+				}
 			}
 
 			// Open or create the given sheet name.
@@ -80,7 +89,16 @@ namespace ExcelDynamic
 				{
 					dynamic wss = Workbook.Worksheets;
 					dynamic newWS = wss.Add();
-					newWS.Name = sheetName;
+					try
+					{
+						newWS.Name = sheetName;
+					}
+					catch
+					{
+						// A name that is taken or invalid does not leave the instance running.
+						Dispose();
+						throw;
+					}
 					Worksheet = newWS;
 				}
 			}
@@ -308,8 +326,7 @@ namespace ExcelDynamic
 			int cachedColIndex = _columnIndex;
 			foreach (object value in values)
 			{
-				// Once the last column is reached the index stops advancing, so any further values
-				// overwrite that last cell.
+				// Values past the last column are ignored.
 				if (_columnIndex <= _numColumns)
 				{
 					// Select the single cell.
@@ -320,16 +337,19 @@ namespace ExcelDynamic
 						cell.NumberFormat = "@";
 					cell.Value2 = value;
 
-					if (_columnIndex < _numColumns)
-						_columnIndex++;
+					_columnIndex++;
 				}
 			}
 
-			// Go to next line, maintaining cached column index.
+			// Go to next line, maintaining cached column index; the last row ends the stream.
 			if (_rowIndex < _numRows)
 			{
 				_rowIndex++;
 				_columnIndex = cachedColIndex;
+			}
+			else
+			{
+				StreamEnded = true;
 			}
 		}
 
@@ -425,12 +445,12 @@ namespace ExcelDynamic
 				}
 				else if (colTypeIn == typeof(int) || colTypeIn == typeof(double))
 				{
-					// "0" shows doubles with no decimal places; the stored value is not rounded,
-					// only its display.
-					colTypeOut = "0";
+					// "General" keeps the decimal places of doubles that "0" would hide.
+					colTypeOut = colTypeIn == typeof(double) ? "General" : "0";
 				}
 
-				if (colTypeOut != null)
+				// An empty table has no data rows, and the range would fall back on the header.
+				if (colTypeOut != null && rowCount > 0)
 				{
 					// Starts one row below startRow so the header row keeps the "@" text format
 					// set above; columns of other types keep whatever format the cells had.
@@ -479,6 +499,9 @@ namespace ExcelDynamic
 			if (Application == null)
 				return;
 
+			// Re-enable alerts, also in an Excel that the user keeps.
+			Application.DisplayAlerts = true;
+
 			// Close Excel only if the user is not controlling it.
 			if (!Application.UserControl)
 			{
@@ -489,9 +512,6 @@ namespace ExcelDynamic
 					Workbook.Close(false);
 					Workbook = null;
 				}
-
-				// Re-enable alerts because we are about to close Excel
-				Application.DisplayAlerts = true;
 
 				Application.Quit();
 			}
