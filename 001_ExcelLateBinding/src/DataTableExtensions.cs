@@ -44,32 +44,31 @@ namespace ExcelLateBinding
             var result = new DataTable();
             if (array != null)
             {
-                // Dimension 0 is rows and dimension 1 is columns; the names x and y are swapped
-                // against their use below.
-                var xLow = array.GetLowerBound(0);
-                var xHigh = array.GetUpperBound(0);
-                var yLow = array.GetLowerBound(1);
-                var yHigh = array.GetUpperBound(1);
+                // Dimension 0 is rows (y) and dimension 1 is columns (x).
+                var yLow = array.GetLowerBound(0);
+                var yHigh = array.GetUpperBound(0);
+                var xLow = array.GetLowerBound(1);
+                var xHigh = array.GetUpperBound(1);
 
                 var r = 0;
 
                 // The first array row supplies the column names; an empty header cell gets a default
                 // name, and a repeated name makes Columns.Add throw.
-                for (int x = yLow; x <= yHigh; x++)
+                for (int x = xLow; x <= xHigh; x++)
                 {
-                    result.Columns.Add(array[xLow, x]?.ToString(), typeof(object));
+                    result.Columns.Add(array[yLow, x]?.ToString(), typeof(object));
                 }
 
                 // Starts one past the header row, so an array with only a header row gives a table
                 // with columns and no rows.
-                for (int y = xLow + 1; y <= xHigh; y++)
+                for (int y = yLow + 1; y <= yHigh; y++)
                 {
                     result.Rows.Add();
-                    for (int x = yLow; x <= yHigh; x++)
+                    for (int x = xLow; x <= xHigh; x++)
                     {
-                        // Subtracting yLow maps arrays with any lower bound, such as 1-based
+                        // Subtracting xLow maps arrays with any lower bound, such as 1-based
                         // arrays from Excel, onto 0-based DataTable columns.
-                        result.Rows[r][x - yLow] = array[y, x];
+                        result.Rows[r][x - xLow] = array[y, x];
                     }
                     r++;
                 }
