@@ -413,19 +413,17 @@ namespace ExcelLateBinding
 		{
 			var source = value as object[,];
 			if (source == null) return new object[,] { { value } };
-			object[,] destination;
 			// Excel returns arrays with lower bounds of 1 in both dimensions, and this copy
 			// assumes exactly that.
-			int n1 = source.GetLength(0);
-			int n2 = source.GetLength(1);
-			destination = new object[n1, n2];
-			for (int n = 0; n < n1; n++)
+			int rows = source.GetLength(0);
+			int columns = source.GetLength(1);
+			var destination = new object[rows, columns];
+			for (int row = 0; row < rows; row++)
 			{
-				int i1 = n + 1;
-				for (int i2 = 0; i2 < n2; ++i2)
+				for (int column = 0; column < columns; column++)
 				{
 					// Shifts each index down by one: source[1,1] ends up at destination[0,0].
-					destination[n, i2] = source[i1, i2 + 1];
+					destination[row, column] = source[row + 1, column + 1];
 				}
 			}
 			return destination;
