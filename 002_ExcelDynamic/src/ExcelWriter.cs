@@ -394,8 +394,8 @@ namespace ExcelDynamic
 
 			//Get range
 			dynamic anchor = Worksheet.Cells[startRow, startCol];
-			dynamic x = Worksheet.Range[anchor, Worksheet.Cells[startRow + rowCount, startCol + colCount]];
-			x.Value2 = values;
+			dynamic range = Worksheet.Range[anchor, Worksheet.Cells[startRow + rowCount, startCol + colCount]];
+			range.Value2 = values;
 
 			// Update end coordinates
 			_rowIndex = startRow + rowCount + 1;
@@ -437,33 +437,33 @@ namespace ExcelDynamic
 			for (int colIndex = 0; colIndex < table.Columns.Count; colIndex++)
 			{
 				Type colTypeIn = table.Columns[colIndex].DataType;
-				string colTypeOut = null;
+				string colFormat = null;
 
 				if (colTypeIn == typeof(string))
 				{
-					colTypeOut = "@";
+					colFormat = "@";
 				}
 				else if (colTypeIn == typeof(int) || colTypeIn == typeof(double))
 				{
 					// "General" keeps the decimal places of doubles that "0" would hide.
-					colTypeOut = colTypeIn == typeof(double) ? "General" : "0";
+					colFormat = colTypeIn == typeof(double) ? "General" : "0";
 				}
 
 				// An empty table has no data rows, and the range would fall back on the header.
-				if (colTypeOut != null && rowCount > 0)
+				if (colFormat != null && rowCount > 0)
 				{
 					// Starts one row below startRow so the header row keeps the "@" text format
 					// set above; columns of other types keep whatever format the cells had.
-					dynamic headerRange = Worksheet.Range[Worksheet.Cells[startRow + 1, startCol + colIndex], Worksheet.Cells[startRow + rowCount, startCol + colIndex]];
-					headerRange.NumberFormat = colTypeOut;
+					dynamic columnRange = Worksheet.Range[Worksheet.Cells[startRow + 1, startCol + colIndex], Worksheet.Cells[startRow + rowCount, startCol + colIndex]];
+					columnRange.NumberFormat = colFormat;
 				}
 			}
 
 			//Get range
-			dynamic x = Worksheet.Range[Worksheet.Cells[startRow, startCol], Worksheet.Cells[startRow + rowCount, startCol + colCount]];
+			dynamic range = Worksheet.Range[Worksheet.Cells[startRow, startCol], Worksheet.Cells[startRow + rowCount, startCol + colCount]];
 			// Headers land in startRow and data rows below, so the target height is rowCount + 1;
 			// this relies on ToArray2D returning that shape.
-			x.Value2 = table.ToArray2D();
+			range.Value2 = table.ToArray2D();
 
 			// Update coordinates.
 			_rowIndex = startRow + rowCount + 1;
@@ -480,9 +480,9 @@ namespace ExcelDynamic
 		/// </summary>
 		public void PasteFromClipboard()
 		{
-			dynamic o = Worksheet.Cells[_rowIndex, _columnIndex];
+			dynamic anchor = Worksheet.Cells[_rowIndex, _columnIndex];
 			// The second argument false means the paste is not linked to its source.
-			Worksheet.Paste(o, false);
+			Worksheet.Paste(anchor, false);
 		}
 
 		#endregion Clipboard
