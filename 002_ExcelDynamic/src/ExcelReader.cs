@@ -224,11 +224,8 @@ namespace ExcelDynamic
                 dynamic range = excelSheet.Cells.Range[cellName];
 
                 //Récupération du couple (ligne, colonne) correspondant
-                dynamic numRow = range.Row;
-                dynamic numColumn = range.Column;
-
-                _rowIndex = numRow;
-                _columnIndex = numColumn;
+                _rowIndex = range.Row;
+                _columnIndex = range.Column;
                 // Jumping to a named cell reopens the stream, even after the end was reached.
                 StreamEnded = false;
 

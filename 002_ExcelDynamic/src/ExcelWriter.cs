@@ -87,8 +87,7 @@ namespace ExcelDynamic
 				}
 				catch
 				{
-					dynamic wss = Workbook.Worksheets;
-					dynamic newWS = wss.Add();
+					dynamic newWS = Workbook.Worksheets.Add();
 					try
 					{
 						newWS.Name = sheetName;

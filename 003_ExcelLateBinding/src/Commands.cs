@@ -106,8 +106,7 @@ namespace ExcelLateBinding
 					{
 						ew.Clear();
 					}
-					dynamic ws = ew.Worksheet;
-					dynamic cols = ws.Columns;
+					dynamic cols = ew.Worksheet.Columns;
 					ew.WriteRange(dt);
 					cols.AutoFit();
 					ew.Save();
