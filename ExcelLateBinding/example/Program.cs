@@ -1,5 +1,5 @@
 // Example: prints the active sheet of a workbook line by line, then writes that sheet to a second
-// workbook through a DataTable. 002_ExcelDynamic's example compiles this file with DYNAMIC defined.
+// workbook through a DataTable. ExcelDynamic's example compiles this file with DYNAMIC defined.
 using System;
 using System.Data;
 #if DYNAMIC
